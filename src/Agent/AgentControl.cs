@@ -8,7 +8,7 @@ namespace ClearViewer.Core.Agent;
 /// </summary>
 public sealed class AgentControl {
     public static readonly IReadOnlyCollection<TipSesiune> ModuriPermiseMvp =
-        [TipSesiune.VedereEcran];
+        [TipSesiune.Cerere];
 
     public static readonly TimeSpan TimpConsimtamant = TimeSpan.FromSeconds(60);
 
@@ -143,12 +143,12 @@ public sealed class AgentControl {
                     TimpConsimtamant, anulare.Token).ConfigureAwait(false);
                 ct.ThrowIfCancellationRequested();
                 if (anulare.IsCancellationRequested) { _jurnal.Scrie($"cererea {sid} a fost retrasa inainte de raspuns"); return; }
-                if (raspuns is RaspunsConsimtamant.Refuz or RaspunsConsimtamant.Expirat) {
+                if (raspuns is RaspunsConsimtamant.Refuz or RaspunsConsimtamant.Timeout) {
                     await RefuzaAsync(con, sid, raspuns == RaspunsConsimtamant.Refuz ? "utilizator" : "timeout").ConfigureAwait(false);
                     return;
                 }
-                var drepturi = (raspuns == RaspunsConsimtamant.AcordFaraControl && t.Drepturi == TipSesiune.VedereEcran)
-                    ? DrepturiSesiune.DoarVedere : DrepturiSesiune.CuControl;
+                var drepturi = (raspuns == RaspunsConsimtamant.Vizualizare && t.Drepturi == DrepturiSesiune.Vizualizare)
+                    ? DrepturiSesiune.Vizualizare : DrepturiSesiune.Control;
                 var ses = new SesiuneAgent(_cfg, _identitate, t, drepturi, _platforma, _ui, _jurnal, _versiuneAgent);
                 lock (_lacat) {
                     if (anulare.IsCancellationRequested) return;   // retrasa exact la ultima clipa

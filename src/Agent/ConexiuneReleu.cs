@@ -119,7 +119,7 @@ public sealed partial class ConexiuneReleu : IAsyncDisposable {
         return Releu.Parseaza(m.Text!, CanalReleu.ReleuSpreAgent);
     }
 
-    public async Task TrimiteTextAsync(string text, CancellationToken ct) {
+    public async Task TrimiteTextAsync(string text, CancellationToken ct = default) {
         var octeti = Octeti.Utf8(text);
         if (text.Length > 16384) throw new EroareProtocol("prea-mare");
         await _trimitere.WaitAsync(ct).ConfigureAwait(false);
@@ -165,6 +165,14 @@ public sealed partial class ConexiuneReleu : IAsyncDisposable {
             return new MesajPrimit(text, null);
         }
         return new MesajPrimit(null, ms.ToArray());
+    }
+
+    /// <summary>Inchide socketul daca mai e deschis; erorile de inchidere sunt ignorate.</summary>
+    public async Task InchideAsync(WebSocketCloseStatus status = WebSocketCloseStatus.NormalClosure, string? descriere = null) {
+        if (_ws.State is not (WebSocketState.Open or WebSocketState.CloseReceived)) return;
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        try { await _ws.CloseOutputAsync(status, descriere, cts.Token).ConfigureAwait(false); }
+        catch (Exception e) when (e is WebSocketException or OperationCanceledException or ObjectDisposedException or IOException) { }
     }
 
     public async ValueTask DisposeAsync() {

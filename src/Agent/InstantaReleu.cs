@@ -139,16 +139,14 @@ public sealed class InstantaReleu
         while (!ct.IsCancellationRequested)
         {
             ConexiuneReleu? con = null;
-            string idPropriu = _identitate.GeneratorId.AgentId;
             try
             {
                 var idPublica = Octeti.B64u(_identitate.PublicaRaw);
-                SeteazaStare(StareInstanta.Conectare, null);
-                con = await ConexiuneReleu.ConectaAsync(_cfg.ReleuCtrl,
-                    (path, plan) => _ = _platforma.DeschidePaginaAsync(path, plan, ct),
-                    () => ReleuM10.CalculeazaAScultadreAsync(
-                        _identitate.PublicaRaw, _identitate.GeneratorId),
-                    _jurnal, planUri: _cfg.ReleuCtrlPlan, ct: ct).ConfigureAwait(false);
+                SeteazaStare(StareInstanta.SeConecteaza, null);
+                con = await ConexiuneReleu.DeschideV2Async(_cfg, _identitate, ScopConexiuneAgent.Control, null,
+                    _versiune, ct).ConfigureAwait(false);
+                string idPropriu = con.IdAutentificat!;
+                if (Id != idPropriu) { Id = idPropriu; IdPrimit?.Invoke(idPropriu); }
                 _control = con;
                 await con.TrimiteTextAsync(ReleuV2.Inregistrare(idPropriu, idPublica, _identitate.Amprenta,
                     _versiune, _cfg.NumeAfisat, NumeCalculator, Environment.ProcessId))
@@ -163,9 +161,9 @@ public sealed class InstantaReleu
                 // releul); pe cele deja acceptate le lasă să-și continue rute-cererea.
                 _control = null;
                 EsueazaCererileInAsteptare("retea");
-                SeteazaStare(StareInstanta.Reconectare, durataReconectarii.TotalSeconds.ToString("0"));
+                SeteazaStare(StareInstanta.Deconectat, durataReconectarii.TotalSeconds.ToString("0"));
                 _jurnal.Scrie("contul de control: " + e.Message + " — repornire");
-                new CercetasConexiuni(_cfg.ReleuCtrl, _jurnal).ProbeazaInFundal();
+                new CercetasConexiuni(_cfg.AdresaReleu, _jurnal).ProbeazaInFundal();
                 await Task.Delay(durataReconectarii, ct).ConfigureAwait(false);
                 durataReconectarii = ReconectareCu.Urmatoarea(durataReconectarii);
             }
@@ -175,7 +173,7 @@ public sealed class InstantaReleu
                 // sid-urile rezervate nu supraviețuiesc legăturii (v2 threat-model §H)
                 if (_sesiune is null)
                     EsueazaCererileInAsteptare("retea");
-                con?.Dispose();
+                if (con is not null) await con.DisposeAsync().ConfigureAwait(false);
             }
         }
     }
@@ -340,7 +338,7 @@ public sealed class InstantaReleu
                     _jurnal.Scrie($"cererea {c.Sid} a fost retrasa inainte de raspuns");
                     return;
                 }
-                if (r is RaspunsConsimtamant.Refuz or RaspunsConsimtamant.Expirat)
+                if (r is RaspunsConsimtamant.Refuz or RaspunsConsimtamant.Timeout)
                 {
                     await RefuzaAsync(con, c.Sid, r == RaspunsConsimtamant.Refuz
                         ? "utilizator" : "timeout").ConfigureAwait(false);
@@ -422,7 +420,7 @@ public sealed class InstantaReleu
                     _jurnal.Scrie($"cererea {sid} a fost retrasa inainte de raspuns");
                     return;
                 }
-                if (r is RaspunsConsimtamant.Refuz or RaspunsConsimtamant.Expirat)
+                if (r is RaspunsConsimtamant.Refuz or RaspunsConsimtamant.Timeout)
                 {
                     await RefuzaAsync(con, sid, r == RaspunsConsimtamant.Refuz
                         ? "utilizator" : "timeout").ConfigureAwait(false);
@@ -507,28 +505,28 @@ public sealed class InstantaReleu
             if (_sesiune is not null) return null;
             if (_cereri.Any(x => x.InAsteptare)) return null;
         }
+        var c = new CerereSolicitant(this, Octeti.B64u(Octeti.Aleator(16)), tinta);
         var con = _control;
         if (con is null || !con.Deschisa)
-            return CerereSolicitant.Esuata(CahierV2.RezultInchirieDezactivat);
+        {
+            c.MarcheazaEsuata("fara-legatura");
+            return c;
+        }
 
-        var c = new CerereSolicitant(this, con, ct);
         lock (_lacat) _cereri.Add(c);
         try
         {
             using var anulare = CancellationTokenSource.CreateLinkedTokenSource(ct);
             anulare.CancelAfter(TimpRaspunsCerere);
-            var cid = await con.TrimiteSiAsteaptaAsync(
-                ReleuV2.CerereTrimisa(tinta, drepturi, nume, angajament, motiv, accesParola),
-                m => m.T == Tipuri.CerereEcho || m.T == "cerere-esuata",
-                static m => m.T == Tipuri.CerereEcho ? m.Sir("cid") : m.Sir("cid"),
+            await con.TrimiteTextAsync(ReleuV2.CerereTrimisa(c.Cid, tinta, drepturi, nume, angajament, motiv, accesParola),
                 anulare.Token).ConfigureAwait(false);
-            if (cid is null)
-                c.MarcheazaEsuata(ct.IsCancellationRequested
-                    ? CerereSolicitant.Anulata : "eroare"); // timpul s-a scurs, nu a ajuns ecoul
+            await c.Trimisa.WaitAsync(anulare.Token).ConfigureAwait(false);
             return c;
         }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
+            c.MarcheazaEsuata(ct.IsCancellationRequested
+                ? "anulata" : "eroare"); // timpul s-a scurs, nu a ajuns ecoul
             return c;
         }
     }

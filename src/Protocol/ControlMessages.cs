@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ClearViewer.Core.Services;
 
 namespace ClearViewer.Core.Protocol;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using ClearViewer.Core.Services;
 
 namespace ClearViewer.Core.Protocol;
 

@@ -1,8 +1,5 @@
 namespace ClearViewer.Core.Protocol
 {
-    public enum ActiuneMouse { MiscaC, ApasaC, CutaC, UpC, Lupta, CutaL, MiscaM, ApasaM, CutaM, UpM, Iesi }
-    public enum ButonMouse { Cursor, St, Mi, Dr, Cu, PL, PM, PR }
-
     /// <summary>
     /// Baza mesajelor de protocol decodate si validate.
     /// </summary>

@@ -69,25 +69,25 @@ public static partial class Releu
 
     // ---- parse ----
 
-    private static EroareProtocol Rau(string ce) => new("mesaj-releu-invalid", ce);
+    internal static EroareProtocol Rau(string ce) => new("mesaj-releu-invalid", ce);
 
-    private static void Doar(Dictionary<string, JsonElement> o, params string[] campuri)
+    internal static void Doar(Dictionary<string, JsonElement> o, params string[] campuri)
     {
         foreach (string k in o.Keys) if (Array.IndexOf(campuri, k) < 0) throw Rau($"camp-necunoscut-{k}");
         foreach (string c in campuri) if (!o.ContainsKey(c)) throw Rau($"camp-lipsa-{c}");
     }
 
-    private static void Id(Dictionary<string, JsonElement> o, string camp)
+    internal static void Id(Dictionary<string, JsonElement> o, string camp)
     {
         if (!Octeti.EId(JsonJs.SirSauNull(o, camp))) throw Rau(camp);
     }
 
-    private static void Sir(Dictionary<string, JsonElement> o, string camp, int min, int max)
+    internal static void Sir(Dictionary<string, JsonElement> o, string camp, int min, int max)
     {
         if (!JsonJs.Sir(o, camp, min, max, out _)) throw Rau(camp);
     }
 
-    private static void OctetiB64u(Dictionary<string, JsonElement> o, string camp, int lungime)
+    internal static void OctetiB64u(Dictionary<string, JsonElement> o, string camp, int lungime)
     {
         string s = JsonJs.SirSauNull(o, camp) ?? throw Rau(camp);
         byte[] b;
@@ -95,7 +95,7 @@ public static partial class Releu
         if (b.Length != lungime) throw Rau(camp);
     }
 
-    private static void Motiv(Dictionary<string, JsonElement> o, string[] permise)
+    internal static void Motiv(Dictionary<string, JsonElement> o, string[] permise)
     {
         if (Array.IndexOf(permise, JsonJs.SirSauNull(o, "motiv")) < 0) throw Rau("motiv");
     }
@@ -215,7 +215,7 @@ public static partial class Releu
 
     // ---- serializare ----
 
-    private static string Text(IEnumerable<KeyValuePair<string, object?>> campuri) => Octeti.DinUtf8(JsonJs.Scrie(campuri));
+    internal static string Text(IEnumerable<KeyValuePair<string, object?>> campuri) => Octeti.DinUtf8(JsonJs.Scrie(campuri));
 
     public static string Autentificare(ScopConexiuneAgent scop, string agentId, string? sid, string versiuneAgent, byte[] semnatura)
     {

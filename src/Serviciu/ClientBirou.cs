@@ -36,11 +36,11 @@ public sealed class ClientBirou : IDisposable
                 CanalLocal.ScrieAsync(_s, tip, date, cs.Token).GetAwaiter().GetResult();
                 var r = CanalLocal.CitesteAsync(_s, cs.Token).GetAwaiter().GetResult()
                         ?? throw new IOException("ajutorul a inchis legatura");
-                if (r.Corp.Length < 1) throw new IOException("raspuns gol");
-                OprireCeruta |= (r.Corp[0] & 0x01) is not 0;
+                if (r.Date.Length < 1) throw new IOException("raspuns gol");
+                OprireCeruta |= (r.Date[0] & 0x01) is not 0;
                 if (r.Tip == 255)
-                    throw new IOException("ajutorul: " + Encoding.UTF8.GetString(r.Corp, 1, r.Corp.Length - 1));
-                return r.Corp[1..];
+                    throw new IOException("ajutorul: " + Encoding.UTF8.GetString(r.Date, 1, r.Date.Length - 1));
+                return r.Date[1..];
             }
             catch (Exception ex) when (ex is IOException or OperationCanceledException or EroareProtocol or ObjectDisposedException)
             {

@@ -139,7 +139,7 @@ public sealed class GestiuneParola
                 _date.Esecuri = EsecuriPermise - 1;
             }
             Salveaza();
-            return _date.BlocatPana is null ? RezultatParola.ParolaGresita : RezultatParola.Blocat;
+            return _date.BlocatPana is null ? RezultatParola.Gresita : RezultatParola.Blocat;
         }
     }
 

@@ -13,7 +13,7 @@ public sealed record InfoTransfer(uint Tid, bool Iesire, string Scop,
     StareTransfer Stare, string Motiv = null, string Dosar = null,
     IReadOnlyList<string> CaiFinale = null)
 {
-    public bool Final => Stare is not (StareTransfer.Pornire or StareTransfer.Rulare);
+    public bool Final => Stare is not (StareTransfer.Oferit or StareTransfer.InCurs);
     public int Procent =>
         Total > 0 ? (int)Math.Min(100, Curent * 100 / Total) : (Final ? 100 : 0);
     public int Fisiere => Lista.Count(f => !f.Dosar);
