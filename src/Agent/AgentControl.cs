@@ -147,7 +147,7 @@ public sealed class AgentControl {
                     await RefuzaAsync(con, sid, raspuns == RaspunsConsimtamant.Refuz ? "utilizator" : "timeout").ConfigureAwait(false);
                     return;
                 }
-                var drepturi = (raspuns == RaspunsConsimtamant.Vizualizare && t.Drepturi == DrepturiSesiune.Vizualizare)
+                var drepturi = (raspuns == RaspunsConsimtamant.Vizualizare || t.Drepturi == DrepturiSesiune.Vizualizare)
                     ? DrepturiSesiune.Vizualizare : DrepturiSesiune.Control;
                 var ses = new SesiuneAgent(_cfg, _identitate, t, drepturi, _platforma, _ui, _jurnal, _versiuneAgent);
                 lock (_lacat) {

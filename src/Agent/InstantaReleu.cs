@@ -344,7 +344,7 @@ public sealed class InstantaReleu
                         ? "utilizator" : "timeout").ConfigureAwait(false);
                     return;
                 }
-                dreptEfectiv = r == RaspunsConsimtamant.Vizualizare && c.Drepturi == DrepturiSesiune.Vizualizare
+                dreptEfectiv = r == RaspunsConsimtamant.Vizualizare || c.Drepturi == DrepturiSesiune.Vizualizare
                     ? DrepturiSesiune.Vizualizare : DrepturiSesiune.Control;
                 await RuleazaSesiuneaAsync(con, new ContextCerereV2(c, idPropriu, null), dreptEfectiv,
                     anulare, ct).ConfigureAwait(false);
@@ -426,7 +426,7 @@ public sealed class InstantaReleu
                         ? "utilizator" : "timeout").ConfigureAwait(false);
                     return;
                 }
-                var dreptEfectiv = r == RaspunsConsimtamant.Vizualizare && b.Drepturi == DrepturiSesiune.Vizualizare
+                var dreptEfectiv = r == RaspunsConsimtamant.Vizualizare || b.Drepturi == DrepturiSesiune.Vizualizare
                     ? DrepturiSesiune.Vizualizare : DrepturiSesiune.Control;
                 await RuleazaSesiuneaAsync(con, new ContextBiletV2(b, idPropriu), dreptEfectiv,
                     anulare, ct).ConfigureAwait(false);

@@ -112,6 +112,7 @@ public sealed class SesiuneAgent
         if (!_ui.ArataBanner(NumeTehnician, () => Opreste("utilizator"))) return "banner-indisponibil";
         using var leg = CancellationTokenSource.CreateLinkedTokenSource(ct, _oprire.Token);
         var token = leg.Token;
+        Task primire = Task.CompletedTask;
         try
         {
             _con = _context is ContextBiletV1
@@ -128,11 +129,12 @@ public sealed class SesiuneAgent
             await TrimiteAsync(Mesaje.ControlSalutAgent(_versiune, _platforma.UtilizatorWindows, _drepturi), token).ConfigureAwait(false);
             await TrimiteMonitoareAsync(token).ConfigureAwait(false);
 
-            var primire = PrimireAsync(token);
+            // Primirea nu se anulează: o citire anulată ar rupe conexiunea înainte de stop și inchide.
+            primire = PrimireAsync(ct);
             var trimitere = TrimitereAsync(token);
             var primul = await Task.WhenAny(primire, trimitere).ConfigureAwait(false);
-            leg.Cancel();   // bucla rămasă se oprește odată cu prima
-            await Task.WhenAll(primire, trimitere).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+            leg.Cancel();
+            await trimitere.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             await primul.ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { Termina("eroare", true); }
@@ -144,7 +146,7 @@ public sealed class SesiuneAgent
         }
         finally
         {
-            await InchideAsync().ConfigureAwait(false);
+            await InchideAsync(primire).ConfigureAwait(false);
         }
         return Final();
     }
@@ -154,7 +156,9 @@ public sealed class SesiuneAgent
         lock (_lacat) return _motiv ?? "eroare";
     }
 
-    private async Task InchideAsync()
+    /// <summary>Stop spre tehnician și inchide spre releu (cât mai e cui), apoi, după ce primirea s-a
+    /// oprit, eliberarea inputului, a capturii și a conexiunii.</summary>
+    private async Task InchideAsync(Task primire)
     {
         string motiv; bool faraStop;
         lock (_lacat) { motiv = _motiv ?? "eroare"; faraStop = _faraStop; }
@@ -169,6 +173,8 @@ public sealed class SesiuneAgent
             }
             catch (Exception e) when (e is WebSocketException or IOException or OperationCanceledException or ObjectDisposedException) { }
         }
+        if (_con is not null) await _con.InchideAsync().ConfigureAwait(false);
+        await primire.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         try { _input?.ElibereazaTot(); } catch (Exception e) { _jurnal.Scrie("eliberarea inputului: " + e.Message); }
         (_input as IDisposable)?.Dispose();
         _captura?.Dispose();
@@ -299,7 +305,7 @@ public sealed class SesiuneAgent
 
     private async Task PrimireAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        while (!ct.IsCancellationRequested && !_oprire.IsCancellationRequested)
         {
             var m = await _con!.PrimesteAsync(ct).ConfigureAwait(false);
             if (m is null) { Termina("retea", true); return; }
