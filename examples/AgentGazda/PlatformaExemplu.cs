@@ -1,23 +1,53 @@
 /*
  * STAND-IN pentru platforma Windows a agentului: două ecrane pavate cu imaginea placa.jpg livrată
- * alături, iar inputul doar tipărește ce primește.
+ * alături, inputul doar tipărește ce primește, fișierele primite merg într-un dosar, iar
+ * „clipboardul” și „tragerea” dau fișierele numite în linia de comandă.
  */
 using ClearViewer.Core.Agent;
 using ClearViewer.Core.Protocol;
+using ClearViewer.Core.Transfer;
 
 namespace ClearViewer.Exemplu;
 
-public sealed class PlatformaExemplu : IPlatforma
+public sealed class PlatformaExemplu : IPlatforma, IPlatformaFisiere, IPlatformaTragere
 {
     private readonly byte[] _jpeg = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "placa.jpg"));
     private readonly Action<string> _scrie;
+    private readonly string _dosarPrimire;
+    private readonly IReadOnlyList<string> _clipboard;
 
-    public PlatformaExemplu(Action<string>? scrie = null) => _scrie = scrie ?? Console.WriteLine;
+    public PlatformaExemplu(Action<string>? scrie = null, string dosarPrimire = "primite", IReadOnlyList<string>? clipboard = null)
+    {
+        _scrie = scrie ?? Console.WriteLine;
+        _dosarPrimire = dosarPrimire;
+        _clipboard = clipboard ?? [];
+    }
 
     public string UtilizatorWindows => Environment.UserName;
     public bool UtilizatorPrezent() => true;
     public ICaptura CreeazaCaptura() => new CapturaImagine(_jpeg);
     public IInput CreeazaInput() => new InputConsola(_scrie);
+
+    public IPrimireFisiere PrimireTinta(Func<bool> poateControla, Func<IReadOnlyList<InfoMonitor>> monitoare) =>
+        new PrimireDosar(_dosarPrimire, poateControla, _scrie);
+
+    public IDisposable UrmaresteClipboard(Action<IReadOnlyList<string>> laFisiereCopiate)
+    {
+        if (_clipboard.Count > 0) laFisiereCopiate(_clipboard);
+        return new CancellationTokenSource();
+    }
+
+    public Task<IReadOnlyList<string>> CapteazaTragereAsync(CancellationToken ct) => Task.FromResult(_clipboard);
+
+    /// <summary>Fișierele tehnicianului merg în dosarul de primire, doar dacă sesiunea are control.</summary>
+    private sealed class PrimireDosar(string dosar, Func<bool> poateControla, Action<string> scrie) : IPrimireFisiere
+    {
+        public DecizieOferta Decide(OfertaPrimita oferta) =>
+            poateControla() ? DecizieOferta.Accept(dosar) : DecizieOferta.Refuz("drepturi");
+
+        public void Terminat(OfertaPrimita oferta, string dosar, IReadOnlyList<string> caiFinale) =>
+            scrie($"[fisiere] primite in {dosar}: {string.Join(", ", caiFinale)}");
+    }
 
     /// <summary>La cadrul-cheie toate plăcile de 64×64, apoi câte una pe rând, ca o zonă care se schimbă.</summary>
     private sealed class CapturaImagine : ICaptura

@@ -2,11 +2,15 @@
  * Exemplu de gazdă a agentului:
  *   inroleaza --crm URL --token T   cheia în <dosar>/identitate.jwk, configurația în <dosar>/config.json
  *   v1 | v2 [--raspuns c|v|n]       AgentControl sau InstantaReleu din configurație
+ *       [--primire DOSAR]           unde ajung fișierele tehnicianului (implicit <dosar>/primite)
+ *       [--clipboard CALE[,CALE]]   fișierele „copiate” în clipboard (și date la o tragere)
+ *       pe stdin: „trimite CALE...” trimite fișiere în sesiunea v2, „stop” o oprește
  *   parola PAROLA                   parola de acces pentru v2 (<dosar>/parola.json)
  * Opțiunea --dosar D alege dosarul (implicit agent-date).
  */
 using ClearViewer.Core.Agent;
 using ClearViewer.Core.Protocol;
+using ClearViewer.Core.Transfer;
 using ClearViewer.Exemplu;
 
 string? Opt(string nume) => Array.IndexOf(args, nume) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
@@ -44,14 +48,16 @@ switch (args.FirstOrDefault())
             var ui = new UiConsola(raspuns);
             var jurnal = new JurnalConsola();
             Task rulare;
+            InstantaReleu? instanta = null;
+            var platforma = new PlatformaExemplu(null, Opt("--primire") ?? Path.Combine(dosar, "primite"), Opt("--clipboard")?.Split(','));
             if (args[0] == "v1")
             {
-                rulare = new AgentControl(cfg, identitate, Gazda.CheiCrm(cfg), new PlatformaExemplu(), ui, jurnal, Gazda.Versiune)
+                rulare = new AgentControl(cfg, identitate, Gazda.CheiCrm(cfg), platforma, ui, jurnal, Gazda.Versiune)
                     .RuleazaAsync(cts.Token);
             }
             else
             {
-                var instanta = new InstantaReleu(cfg, identitate, Gazda.CheiCrm(cfg), new PlatformaExemplu(), ui, jurnal, Gazda.Versiune)
+                instanta = new InstantaReleu(cfg, identitate, Gazda.CheiCrm(cfg), platforma, ui, jurnal, Gazda.Versiune)
                 {
                     Parola = new VerificareParolaLocala(Gazda.Parola(dosar)),
                 };
@@ -60,7 +66,17 @@ switch (args.FirstOrDefault())
             }
             _ = Task.Run(async () =>
             {
-                while (await Console.In.ReadLineAsync(cts.Token) is { } linie) ui.Linie(linie);
+                while (await Console.In.ReadLineAsync(cts.Token) is { } linie)
+                {
+                    if (!linie.StartsWith("trimite ")) { ui.Linie(linie); continue; }
+                    try
+                    {
+                        var info = await (instanta ?? throw new InvalidOperationException("trimiterea e doar in v2"))
+                            .TrimiteFisiereSesiuniiAsync(linie[8..].Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                        Console.WriteLine($"[fisiere] transferul {info.Tid}: {info.Stare} {info.Motiv}");
+                    }
+                    catch (Exception e) when (e is InvalidOperationException or EroareFisiere or IOException) { Console.WriteLine("trimite: " + e.Message); }
+                }
             });
             try { await rulare; } catch (OperationCanceledException) { }
         }

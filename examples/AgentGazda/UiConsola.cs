@@ -1,11 +1,12 @@
 using ClearViewer.Core.Agent;
 using ClearViewer.Core.Protocol;
+using ClearViewer.Core.Transfer;
 
 namespace ClearViewer.Exemplu;
 
 /// <summary>UI-ul gazdei în consolă: acordul se cere pe stdin (sau îl dă o opțiune), codul de
-/// verificare și bannerul se tipăresc; „stop” pe stdin oprește sesiunea.</summary>
-public sealed class UiConsola : IUiInstanta, IUiCodVerificare, IUiAccesParola
+/// verificare, bannerul și progresul transferurilor se tipăresc; „stop” pe stdin oprește sesiunea.</summary>
+public sealed class UiConsola : IUiInstanta, IUiCodVerificare, IUiAccesParola, IUiFisiere
 {
     private readonly RaspunsConsimtamant? _raspuns;
     private readonly Action<string> _scrie;
@@ -62,6 +63,9 @@ public sealed class UiConsola : IUiInstanta, IUiCodVerificare, IUiAccesParola
     }
 
     public void ArataCodVerificare(string sid, string cod) => _scrie("Cod de verificare: " + HandshakeV2.FormateazaCod(cod));
+
+    public void TransferSchimbat(string sid, InfoTransfer info) =>
+        _scrie($"[fisiere] transferul {info.Tid} ({(info.Iesire ? "trimis" : "primit")}, {info.Scop}): {info.Stare} {info.Procent}% {info.Motiv}");
 
     public void NotificaConectareCuParola(string numeAfisat, DrepturiSesiune drepturi) =>
         _scrie($"{numeAfisat} s-a conectat cu parola ({Bilet.TextDrepturi(drepturi)})");

@@ -35,6 +35,10 @@ public sealed class SesiuneAgent
     private ICaptura? _captura;
     private IInput? _input;
     private byte[]? _mesajParola;
+    private FisiereSesiune? _fisiere;
+    private IDisposable? _clipboard;
+    private uint _cidClipboard;
+    private IReadOnlyList<string>? _fisiereClipboard;
 
     private bool _salutPrimit;
     private int _credite = Mesaje.CrediteImplicite;
@@ -73,13 +77,15 @@ public sealed class SesiuneAgent
     /// <summary>Tehnicianul a dovedit parola de acces în salutul lui.</summary>
     public bool ParolaVerificata { get; private set; }
 
-    /// <summary>Transferul de fișiere nu e încă disponibil în sesiune.</summary>
-    public bool FisiereActive => false;
+    /// <summary>Salutul tehnicianului a anunțat transferul de fișiere.</summary>
+    public bool FisiereActive => _fisiere is not null;
 
+    /// <summary>Trimite tehnicianului fișierele și dosarele alese (scopul „trimitere”).</summary>
     public Task<InfoTransfer> TrimiteFisiereAsync(IReadOnlyList<string> cai) =>
-        throw new InvalidOperationException("Transferul de fișiere nu e activ în această sesiune.");
+        _fisiere?.TrimiteAsync(cai, "trimitere", CancellationToken.None)
+        ?? throw new InvalidOperationException("Transferul de fișiere nu e activ în această sesiune.");
 
-    public void AnuleazaTransfer(uint tid, bool iesire) { }
+    public void AnuleazaTransfer(uint tid, bool iesire) => _ = _fisiere?.AnuleazaAsync(tid, iesire);
 
     private string NumeTehnician => _context switch
     {
@@ -162,6 +168,8 @@ public sealed class SesiuneAgent
     {
         string motiv; bool faraStop;
         lock (_lacat) { motiv = _motiv ?? "eroare"; faraStop = _faraStop; }
+        _clipboard?.Dispose();
+        if (_fisiere is not null) await _fisiere.AnuleazaToateAsync().ConfigureAwait(false);
         if (!faraStop && _con is { Deschisa: true } con)
         {
             try
@@ -343,12 +351,67 @@ public sealed class SesiuneAgent
             }
             ParolaVerificata = true;
         }
+        var aplicatie = salut.Sir("aplicatie");
+        if (_fisiere is null && Fisiere.AplicatieStie(aplicatie))
+        {
+            var pf = _platforma as IPlatformaFisiere;
+            var primire = pf?.PrimireTinta(() => _drepturi == DrepturiSesiune.Control, () => { lock (_lacat) return _monitoare; });
+            _fisiere = new FisiereSesiune(TrimiteAsync, () => primire,
+                info => (_ui as IUiFisiere)?.TransferSchimbat(Sid, info), Fisiere.AplicatieStie2(aplicatie));
+            _clipboard = pf?.UrmaresteClipboard(cai => _ = InFundalAsync(() => AnuntaClipboardAsync(cai, ct)));
+        }
         lock (_lacat) { _salutPrimit = true; _cheieCeruta = true; }
+    }
+
+    /// <summary>Fișierele copiate de utilizator se anunță tehnicianului, care le poate cere („lipire”).</summary>
+    private async Task AnuntaClipboardAsync(IReadOnlyList<string> cai, CancellationToken ct)
+    {
+        uint cid;
+        lock (_lacat) { cid = ++_cidClipboard; _fisiereClipboard = cai; }
+        var nume = cai.Select(c => Path.GetFileName(Path.TrimEndingDirectorySeparator(c))).Where(Fisiere.NumeValid).ToList();
+        if (nume.Count > 0)
+            await TrimiteAsync(Fisiere.Clipboard(cid, cai.Count, cai.Sum(c => File.Exists(c) ? new FileInfo(c).Length : 0), nume), ct).ConfigureAwait(false);
+    }
+
+    private async Task InFundalAsync(Func<Task> lucru)
+    {
+        try { await lucru().ConfigureAwait(false); }
+        catch (Exception e) { _jurnal.Scrie($"sesiunea {Sid}: fisiere: {e.Message}"); }
+    }
+
+    /// <summary>Mesajele de fișiere: cererea fișierelor din clipboard și a unei trageri pornesc o
+    /// trimitere; restul le tratează <see cref="FisiereSesiune"/>.</summary>
+    private async Task FisiereAsync(MesajInterior mesaj, CancellationToken ct)
+    {
+        if (_fisiere is null) return;
+        switch (mesaj)
+        {
+            case MesajControl { T: "fisiere-cere" } c:
+                IReadOnlyList<string>? cai;
+                lock (_lacat) cai = c.Intreg("cid") == _cidClipboard ? _fisiereClipboard : null;
+                if (cai is not null) _ = InFundalAsync(() => _fisiere.TrimiteAsync(cai, "lipire", CancellationToken.None));
+                break;
+            case MesajControl { T: "fisiere-tragere" } when _platforma is IPlatformaTragere pt:
+                _ = InFundalAsync(async () =>
+                {
+                    var trase = await pt.CapteazaTragereAsync(ct).ConfigureAwait(false);
+                    if (trase.Count > 0) await _fisiere.TrimiteAsync(trase, "tragere", CancellationToken.None).ConfigureAwait(false);
+                });
+                break;
+            default:
+                await _fisiere.TrateazaAsync(mesaj, ct).ConfigureAwait(false);
+                break;
+        }
     }
 
     private async Task TrateazaAsync(MesajInterior mesaj, CancellationToken ct)
     {
         bool control = _drepturi == DrepturiSesiune.Control;
+        if (mesaj is FisierDate || mesaj is MesajControl mc && mc.T.StartsWith("fisiere-", StringComparison.Ordinal))
+        {
+            await FisiereAsync(mesaj, ct).ConfigureAwait(false);
+            return;
+        }
         switch (mesaj)
         {
             case Confirmare:

@@ -9,6 +9,7 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using ClearViewer.Core.Agent;
 using ClearViewer.Core.Protocol;
+using ClearViewer.Core.Transfer;
 
 namespace ClearViewer.Stubs;
 
@@ -29,6 +30,8 @@ public sealed class RaportSesiune
     public string? Stop { get; set; }
     public string? Inchis { get; set; }
     public List<string> Erori { get; } = [];
+    /// <summary>Starea finală a fiecărui transfer de fișiere, în ambele direcții.</summary>
+    public List<InfoTransfer> Transferuri { get; } = [];
 }
 
 /// <summary>Cum se poartă vizualizatorul în sesiune.</summary>
@@ -39,6 +42,24 @@ public sealed class OptiuniSesiune
     /// <summary>Cadrele primite înainte de comenzi (monitor, mouse, tastă, text, clipboard, ping).</summary>
     public int CadreInainteDeComenzi { get; init; } = 2;
     public string NumeTehnician { get; init; } = "Tehnician Test";
+    /// <summary>Fișierele oferite agentului („lipire”) odată cu comenzile; sesiunea se închide după ele.</summary>
+    public IReadOnlyList<string>? Trimite { get; init; }
+    /// <summary>Dosarul în care se salvează ce trimite agentul; fără el ofertele sunt refuzate.</summary>
+    public string? DosarPrimire { get; init; }
+    /// <summary>Cere fișierele anunțate din clipboardul agentului.</summary>
+    public bool CereClipboard { get; init; }
+    /// <summary>Cere agentului o tragere de fișiere.</summary>
+    public bool Tragere { get; init; }
+    /// <summary>Anulează primul transfer la primul lui progres.</summary>
+    public bool Anuleaza { get; init; }
+}
+
+/// <summary>Primirea vizualizatorului: acceptă în dosarul ales și tipărește căile finale.</summary>
+public sealed class PrimireDosar(string? dosar, Action<string> scrie) : IPrimireFisiere
+{
+    public DecizieOferta Decide(OfertaPrimita oferta) => dosar is null ? DecizieOferta.Refuz("eroare") : DecizieOferta.Accept(dosar);
+    public void Terminat(OfertaPrimita oferta, string dosar, IReadOnlyList<string> caiFinale) =>
+        scrie($"primit ({oferta.Scop}): {string.Join(", ", caiFinale)}");
 }
 
 /// <summary>Transportul unei sesiuni: WebSocket-ul de pe /viz sau conexiunea de date v2.</summary>
@@ -50,7 +71,7 @@ public sealed record Legatura(
 
 public sealed class Vizualizator
 {
-    public const string Aplicatie = "vizualizator-stub";
+    public const string Aplicatie = "vizualizator-stub fisiere fisiere2";
 
     private readonly string _crm;
     private readonly Action<string> _scrie;
@@ -184,7 +205,22 @@ public sealed class Vizualizator
     private async Task RuleazaAsync(Legatura leg, CanaleSesiune canale, byte[]? dovada, OptiuniSesiune opt,
         RaportSesiune raport, CancellationToken ct)
     {
-        Task Trimite(byte[] mesaj) => leg.TrimiteBinar(canale.Trimitere.Cripteaza(mesaj), ct);
+        var lacat = new SemaphoreSlim(1, 1);
+        async Task Trimite(byte[] mesaj)
+        {
+            await lacat.WaitAsync(ct);
+            try { await leg.TrimiteBinar(canale.Trimitere.Cripteaza(mesaj), ct); }
+            finally { lacat.Release(); }
+        }
+        Task trimitereFisiere = Task.CompletedTask;
+        bool anulat = false;
+        FisiereSesiune? fisiere = null;
+        fisiere = new FisiereSesiune((m, _) => Trimite(m), () => new PrimireDosar(opt.DosarPrimire, _scrie), info =>
+        {
+            _scrie($"transfer {info.Tid} ({(info.Iesire ? "trimis" : "primit")}, {info.Scop}): {info.Stare} {info.Procent}% {info.Motiv}");
+            if (info.Final) lock (raport) raport.Transferuri.Add(info);
+            else if (opt.Anuleaza && info.Curent > 0 && !anulat) { anulat = true; _ = fisiere!.AnuleazaAsync(info.Tid, info.Iesire); }
+        }, true);
         await Trimite(Mesaje.ControlSalutTehnician(Aplicatie, dovada));
         await Trimite(Mesaje.ControlCalitate(60, 20));
         await Trimite(Mesaje.ControlCredite(4));
@@ -200,7 +236,8 @@ public sealed class Vizualizator
                 _scrie($"releul: {r.T} {raport.Inchis}");
                 return;
             }
-            switch (Mesaje.Decodeaza(canale.Primire.Decripteaza(m.Binar), Expeditor.Agent))
+            var mesaj = Mesaje.Decodeaza(canale.Primire.Decripteaza(m.Binar), Expeditor.Agent);
+            switch (mesaj)
             {
                 case MesajControl { T: "salut" } c:
                     raport.DrepturiAgent = c.Sir("drepturi");
@@ -220,8 +257,11 @@ public sealed class Vizualizator
                     _scrie("pong");
                     if (!opt.AsteaptaStop)
                     {
-                        await Trimite(Mesaje.ControlInchideTehnician());
-                        _scrie("am trimis inchide");
+                        _ = trimitereFisiere.ContinueWith(async _ =>
+                        {
+                            await Trimite(Mesaje.ControlInchideTehnician());
+                            _scrie("am trimis inchide");
+                        }, TaskScheduler.Default);
                     }
                     break;
                 case MesajControl { T: "stop" } c:
@@ -243,7 +283,17 @@ public sealed class Vizualizator
                     {
                         comenziTrimise = true;
                         await ComenziAsync(Trimite, raport);
+                        if (opt.Trimite is { } cai) trimitereFisiere = fisiere.TrimiteAsync(cai, "lipire", ct);
+                        if (opt.Tragere) await Trimite(Fisiere.Tragere(1));
                     }
+                    break;
+                case MesajControl { T: "fisiere-clipboard" } c:
+                    _scrie($"clipboardul agentului: {string.Join(", ", Fisiere.NumeDin(c))}");
+                    if (opt.CereClipboard) await Trimite(Fisiere.Cere((uint)c.Intreg("cid")));
+                    break;
+                case FisierDate:
+                case MesajControl c2 when c2.T.StartsWith("fisiere-", StringComparison.Ordinal):
+                    await fisiere.TrateazaAsync(mesaj, ct);
                     break;
                 case CursorPozitie c:
                     raport.Cursoare++;

@@ -38,6 +38,8 @@ public sealed class Mediu : IAsyncDisposable
     public UiConsola Ui(RaspunsConsimtamant? raspuns) => new(raspuns, Scrie);
 
     /// <summary>Agentul v1 al exemplului, conectat.</summary>
+    public string Primite => Path.Combine(Dosar, "primite");
+
     public async Task PornesteV1Async(UiConsola ui)
     {
         var cfg = await InroleazaAsync();
@@ -48,10 +50,10 @@ public sealed class Mediu : IAsyncDisposable
     }
 
     /// <summary>Instanța v2 a exemplului, conectată, cu parola din dosar.</summary>
-    public async Task<InstantaReleu> PornesteV2Async(UiConsola ui)
+    public async Task<InstantaReleu> PornesteV2Async(UiConsola ui, IReadOnlyList<string>? clipboard = null)
     {
         var cfg = await InroleazaAsync();
-        var instanta = new InstantaReleu(cfg, Gazda.Identitate(Dosar), Gazda.CheiCrm(cfg), new PlatformaExemplu(Scrie), ui,
+        var instanta = new InstantaReleu(cfg, Gazda.Identitate(Dosar), Gazda.CheiCrm(cfg), new PlatformaExemplu(Scrie, Primite, clipboard), ui,
             new Jurnal(Scrie), Gazda.Versiune) { Parola = new VerificareParolaLocala(Gazda.Parola(Dosar)) };
         return await RuleazaAsync(instanta);
     }
