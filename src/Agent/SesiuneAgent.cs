@@ -131,7 +131,11 @@ public sealed class SesiuneAgent
             (_captura, _input) = _platforma is IPlatformaSesiune ps
                 ? ps.CreeazaPentruSesiune() : (_platforma.CreeazaCaptura(), _platforma.CreeazaInput());
             (_captura as IStareDesktop)?.SeteazaBanner(NumeTehnician, _drepturi == DrepturiSesiune.Control);
-            lock (_lacat) _monitoare = _captura.Monitoare();
+            lock (_lacat)
+            {
+                _monitoare = _captura.Monitoare();
+                _ecran = (_monitoare.FirstOrDefault(m => m.Principal) ?? _monitoare.FirstOrDefault())?.Ecran ?? 0;
+            }
             await TrimiteAsync(Mesaje.ControlSalutAgent(_versiune, _platforma.UtilizatorWindows, _drepturi), token).ConfigureAwait(false);
             await TrimiteMonitoareAsync(token).ConfigureAwait(false);
 
