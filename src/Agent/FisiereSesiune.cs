@@ -63,14 +63,15 @@ public sealed class FisiereSesiune
 
     private void Schimba(Transfer t, StareTransfer stare, string? motiv = null)
     {
+        var info = Info(t, stare, motiv);
         lock (t)
         {
             if (t.Incheiat) return;
-            t.Incheiat = stare is not (StareTransfer.Oferit or StareTransfer.InCurs);
+            t.Incheiat = info.Final;
         }
-        if (t.Incheiat)
+        if (info.Final)
             lock (_lacat) (t.Iesire ? _iesiri : _intrari).Remove(t.Tid);
-        try { _schimbat(Info(t, stare, motiv)); } catch (InvalidOperationException) { }
+        try { _schimbat(info); } catch (InvalidOperationException) { }
     }
 
     // ---------------- ieșire ----------------

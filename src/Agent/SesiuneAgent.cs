@@ -180,7 +180,7 @@ public sealed class SesiuneAgent
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
                 if (_canale is not null && motiv != "tehnician")
-                    await TrimiteAsync(Mesaje.ControlSimplu("stop", "motiv", MotivDin(motiv, ["utilizator", "tehnician", "inactivitate", "durata-maxima", "revocare"])), cts.Token).ConfigureAwait(false);
+                    await TrimiteAsync(Mesaje.ControlSimplu("stop", "motiv", MotivDin(motiv, Mesaje.MotiveStop)), cts.Token).ConfigureAwait(false);
                 await con.TrimiteTextAsync(Releu.InchideAgent(Sid, MotivDin(motiv, Releu.MotiveInchidere)), cts.Token).ConfigureAwait(false);
             }
             catch (Exception e) when (e is WebSocketException or IOException or OperationCanceledException or ObjectDisposedException) { }
@@ -195,7 +195,7 @@ public sealed class SesiuneAgent
         _ui.AscundeBanner();
     }
 
-    private static string MotivDin(string motiv, string[] permise) => permise.Contains(motiv) ? motiv : "eroare";
+    private static string MotivDin(string motiv, IReadOnlyCollection<string> permise) => permise.Contains(motiv) ? motiv : "eroare";
 
     // ---- handshake ----
 

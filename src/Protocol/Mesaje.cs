@@ -212,7 +212,7 @@ public static class Mesaje
         }
     }
 
-    private static readonly string[] MotiveStop = ["utilizator", "tehnician", "inactivitate", "durata-maxima", "revocare", "eroare"];
+    internal static readonly string[] MotiveStop = ["utilizator", "tehnician", "inactivitate", "durata-maxima", "revocare", "eroare"];
     private static readonly string[] TipuriDesktop = ["utilizator", "winlogon", "blocat"];
 
     public static MesajControl ValideazaControl(JsonElement json, Expeditor de)
