@@ -89,7 +89,7 @@ public static class Inrolare
         using var raspuns = await http.PostAsJsonAsync(adresa, corp, ct).ConfigureAwait(false);
         var text = await raspuns.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         JsonElement raw;
-        try { raw = JsonDocument.Parse(text).RootElement.Clone(); }
+        try { using var doc = JsonDocument.Parse(text); raw = doc.RootElement.Clone(); }
         catch (JsonException)
         {
             throw new InvalidDataException($"CRM a raspuns {(int)raspuns.StatusCode} fara JSON");

@@ -33,6 +33,9 @@ public class SesiuniV1Tests
         Assert.True(m.A("[input] mouse Apasare Stanga 10,20 pe ecranul 1") && m.A("[input] tasta 1e") && m.A("[input] text \"salut\"")
             && m.A("[input] clipboard \"din clipboard\""));
         await m.AsteaptaAsync(() => m.A("terminata: tehnician"));
+
+        var vedere = await m.Vizualizator.SesiuneBiletAsync(Gazda.Config(m.Dosar).AgentId, DrepturiSesiune.Vizualizare, new OptiuniSesiune(), m.Ct);
+        Assert.Equal("vizualizare", vedere.DrepturiAgent);   // acordul deplin nu trece de biletul doar pentru vizualizare
     }
 
     [Fact]
@@ -54,11 +57,16 @@ public class SesiuniV2Tests
     {
         await using var m = await Mediu.PornesteAsync();
         var tinta = await m.PornesteV2Async(m.Ui(RaspunsConsimtamant.Control));
-        var r = await m.Vizualizator.CerereV2Async(await m.SolicitantAsync(), tinta.Id!, DrepturiSesiune.Control, null, new OptiuniSesiune(), m.Ct);
+        var solicitant = await m.SolicitantAsync();
+        var r = await m.Vizualizator.CerereV2Async(solicitant, tinta.Id!, DrepturiSesiune.Control, null, new OptiuniSesiune(), m.Ct);
 
         Assert.True(r.Cadre >= 2);
         Assert.True(m.A("Cod de verificare: " + HandshakeV2.FormateazaCod(r.Cod!)));
         Assert.True(m.A("[input] text \"salut\""));
+        Assert.Equal("control", r.DrepturiAgent);
+
+        var vedere = await m.Vizualizator.CerereV2Async(solicitant, tinta.Id!, DrepturiSesiune.Vizualizare, null, new OptiuniSesiune(), m.Ct);
+        Assert.Equal("vizualizare", vedere.DrepturiAgent);
     }
 
     [Fact]
@@ -101,6 +109,17 @@ public class SesiuniV2Tests
 
         Assert.Equal(("control", "tehnician"), (r.DrepturiAgent, r.Inchis));
         Assert.True(r.Cadre >= 2 && m.A("Cod de verificare: " + HandshakeV2.FormateazaCod(r.Cod!)));
+    }
+
+    [Fact]
+    public async Task DoarVizualizareaLaUnBiletCrmCuControl()
+    {
+        await using var m = await Mediu.PornesteAsync();
+        var tinta = await m.PornesteV2Async(m.Ui(RaspunsConsimtamant.Vizualizare));
+        var r = await m.Vizualizator.SesiuneBiletAsync(tinta.Id!, DrepturiSesiune.Control, new OptiuniSesiune(), m.Ct);
+
+        Assert.Equal(("vizualizare", "tehnician"), (r.DrepturiAgent, r.Inchis));
+        Assert.False(m.A("[input] mouse") || m.A("[input] text"));
     }
 
     [Fact]
