@@ -87,6 +87,8 @@ public class ReleuV1Tests
                      Releu.RefuzAgent("sid-1", "ocupat"), Releu.HandshakeAgent("sid-1", cheie, new byte[64], "ana"), Releu.InchideAgent("sid-1", "retea") })
             Releu.Parseaza(m, CanalReleu.AgentSpreReleu);
         Assert.Equal("bilet", Releu.Parseaza(Releu.BiletVizualizator("cv1.a.b"), CanalReleu.VizSpreReleu).T);
+        foreach (var canal in new[] { CanalReleu.ReleuSpreAgent, CanalReleu.VizSpreReleu, CanalReleu.ReleuSpreViz })
+            Assert.Equal("inchide", Releu.Parseaza(Releu.Inchide("sid-1", "utilizator"), canal).T);
         Assert.Throws<EroareProtocol>(() => Releu.Parseaza(Releu.BiletVizualizator("cv1.a.b"), CanalReleu.AgentSpreReleu));
         Assert.Throws<ArgumentException>(() => Releu.RefuzAgent("sid-1", "oricare"));
     }

@@ -100,8 +100,8 @@ public static class Chei
     public static ECDsa ImportaEcdsaPrivataJwk(JwkP256 jwk)
     {
         ECDsa k = ECDsa.Create();
-        k.ImportParameters(ParametriPrivati(jwk));
-        return k;
+        try { k.ImportParameters(ParametriPrivati(jwk)); return k; }
+        catch { k.Dispose(); throw; }
     }
 
     public static ECDiffieHellman ImportaEcdhPrivataJwk(JwkP256 jwk)

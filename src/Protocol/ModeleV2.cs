@@ -109,7 +109,7 @@ public static class HandshakeV2
     /// <param name="idB">Identitatea tintei.</param>
     /// <param name="ia">IA = cheia publică de identitate a solicitantului.</param>
     /// <param name="angajament">Angajamentul tintei.</param>
-    /// <param name="aPub">A_pub = cheia DH efemera a solicitantului.</param>
+    /// <param name="aPub">A_pub = cheia DH efemera a tintei.</param>
     public static byte[] TranscriptTinta(
         string sid, string idA, string idB, byte[] ia, byte[] angajament, byte[] aPub)
     {

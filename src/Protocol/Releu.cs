@@ -204,7 +204,7 @@ public static partial class Releu
                         Doar(o, "t", "sid"); Id(o, "sid"); return Ok();
                     case "refuz": return Refuz();
                     case "handshake": return HandshakeR();
-                    case "inchis": return Inchide();
+                    case "inchide": return Inchide();
                     case "eroare": return Eroare();
                 }
                 break;

@@ -237,12 +237,12 @@ public sealed class ServerReleuCrm : IAsyncDisposable
         foreach (var m in coada) await c.TrimiteAsync(m).ConfigureAwait(false);
     }
 
-    /// <summary>Capătul agentului a închis sesiunea (sau a căzut): tehnicianul află cu „inchis”.</summary>
+    /// <summary>Capătul agentului a închis sesiunea (sau a căzut): tehnicianul află cu „inchide” pe /viz sau „inchis” pe v2.</summary>
     private async Task InchisDeAgentAsync(Sesiune s, string motiv)
     {
         if (!_sesiuni.TryRemove(s.Sid, out _)) return;
         var inchis = Text(("t", "inchis"), ("sid", s.Sid), ("motiv", motiv));
-        if (s.Tehnician is { } t) { await t.TrimiteAsync(inchis).ConfigureAwait(false); await t.InchideAsync().ConfigureAwait(false); }
+        if (s.Tehnician is { } t) { await t.TrimiteAsync(s.Viz is null ? inchis : Releu.Inchide(s.Sid, motiv)).ConfigureAwait(false); await t.InchideAsync().ConfigureAwait(false); }
         if (ControlV2(s.Solicitant) is { } cs) await cs.TrimiteAsync(inchis).ConfigureAwait(false);
     }
 
