@@ -193,6 +193,7 @@ public sealed class GestiuneParola
         }
         lock (_lacat)
         {
+            if (ExistaSesiuneActiva) return RezultatSetareParola.SesiuneActiva;
             if (activ)
             {
                 var sare = Octeti.Aleator(16);
