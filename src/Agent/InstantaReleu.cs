@@ -209,10 +209,10 @@ public sealed class InstantaReleu
                     // aplicăm, altfel ar rămâne arătată „conectată" deși releul a făcut eco
                     var sidInchis = m.Sir("sid");
                     var motivInchis = m.Sir("motiv");
-                    SesiuneAgent? must;
-                    lock (_lacat) must = _sesiune;
-                    if (must is not null && must.Sid == sidInchis)
-                        must.InchisDeReleu(motivInchis);
+                    SesiuneAgent? s;
+                    lock (_lacat) s = _sesiune;
+                    if (s is not null && s.Sid == sidInchis)
+                        s.InchisDeReleu(motivInchis);
                     else
                     {
                         var cerere = CautaDupaSid(sidInchis);
@@ -234,15 +234,15 @@ public sealed class InstantaReleu
     /// </summary>
     private void AnuleazaCererea(string? sid)
     {
-        CancellationTokenSource? ct;
+        CancellationTokenSource? cts;
         lock (_lacat)
         {
             if (_anulareCerere is null || _sesiune is not null) return;
             // fără sid în eco, se retrage rezervarea curentă
             if (sid is not null && sid != _sidRezervat) return;
-            ct = _anulareCerere;
+            cts = _anulareCerere;
         }
-        try { ct.Cancel(); } catch (ObjectDisposedException) { }
+        try { cts.Cancel(); } catch (ObjectDisposedException) { }
     }
 
     private async Task RefuzaAsync(ConexiuneReleu con, string sid, string motiv)
@@ -542,9 +542,9 @@ public sealed class InstantaReleu
 
     private void EsueazaCererileInAsteptare(string motiv)
     {
-        CerereSolicitant[] care;
-        lock (_lacat) care = [.. _cereri.Where(c => !c.Acceptata)];
-        foreach (var c in care)
+        CerereSolicitant[] neacceptate;
+        lock (_lacat) neacceptate = [.. _cereri.Where(c => !c.Acceptata)];
+        foreach (var c in neacceptate)
         {
             // Cu sid, cererea se marchează terminată; fără sid nu mai pot opri nimic,
             // deci eșec definitiv cu motivul lăsat.

@@ -75,10 +75,10 @@ public static partial class Bilet
         var amp = JsonJs.SirSauNull(obj, "amprentaAgent");
         if (amp is null || !RegexHex64().IsMatch(amp)) throw Rau("amprentaAgent");
         var chei = JsonJs.SirSauNull(obj, "cheieTehnician") ?? throw Rau("cheieTehnician");
-        byte[] before;
-        try { before = Octeti.DinB64u(chei); }
+        byte[] octetiCheie;
+        try { octetiCheie = Octeti.DinB64u(chei); }
         catch (EroareProtocol) { throw Rau("cheieTehnician"); }
-        if (before.Length != 65 || before[0] != 4) throw Rau("cheieTehnician");
+        if (octetiCheie.Length != 65 || octetiCheie[0] != 4) throw Rau("cheieTehnician");
         if (!JsonJs.Sir(obj, "numeTehnician", 1, 100, out var nume)) throw Rau("numeTehnician");
         var mod = ModDinText(JsonJs.SirSauNull(obj, "mod"));
         if (mod is null) throw Rau("mod");

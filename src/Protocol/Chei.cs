@@ -170,7 +170,7 @@ public static class Chei
     public static byte[] SecretEcdh(ECDiffieHellman cheiePrivata, ReadOnlySpan<byte> publicaCealaltaRaw)
     {
         using ECDiffieHellman parteCealalta = ImportaEcdhPublica(publicaCealaltaRaw);
-        using ECDiffieHellmanPublicKey publicaKey = parteCealalta.PublicKey;
-        return cheiePrivata.DeriveRawSecretAgreement(publicaKey);
+        using ECDiffieHellmanPublicKey cheiePublica = parteCealalta.PublicKey;
+        return cheiePrivata.DeriveRawSecretAgreement(cheiePublica);
     }
 }

@@ -96,10 +96,10 @@ public static class HandshakeV2
     {
         if (angajament is null || angajament.Length != LungimeAngajament)
             throw new EroareProtocol("angajament");
-        byte[] atestat;
-        try { atestat = Angajament(tPub); }
+        byte[] calculat;
+        try { calculat = Angajament(tPub); }
         catch (EroareProtocol) { throw new EroareProtocol("angajament"); }
-        if (!Octeti.EgaleTimpConstant(atestat, angajament))
+        if (!Octeti.EgaleTimpConstant(calculat, angajament))
             throw new EroareProtocol("angajament");
     }
 

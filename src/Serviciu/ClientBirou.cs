@@ -89,11 +89,11 @@ public sealed class ClientBirou : IDisposable
             var y = BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(pos + 2));
             var w = BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(pos + 4));
             var h = BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(pos + 6));
-            var n2 = (int)BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(pos + 8));
+            var lungime = (int)BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(pos + 8));
             pos += 12;
-            if (n2 < 1 || pos + n2 > r.Length || w == 0 || h == 0) throw new IOException("captura: placa invalida");
-            placi.Add(new PlacaCapturata(x, y, w, h, r.AsSpan(pos, n2).ToArray()));
-            pos += n2;
+            if (lungime < 1 || pos + lungime > r.Length || w == 0 || h == 0) throw new IOException("captura: placa invalida");
+            placi.Add(new PlacaCapturata(x, y, w, h, r.AsSpan(pos, lungime).ToArray()));
+            pos += lungime;
         }
         return placi;
     }

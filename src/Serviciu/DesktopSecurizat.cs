@@ -136,12 +136,12 @@ public sealed class BirouComutat : IDisposable
 
     private void Verifica()
     {
-        long fara = Environment.TickCount64;
+        long acum = Environment.TickCount64;
         lock (_lacat)
         {
             if (Volatile.Read(ref _eliberat) == 1) return;   // Dispose() e terminal
-            if (fara - _ultimaVerificare < IntervalVerificare.TotalMilliseconds) return;
-            _ultimaVerificare = fara;
+            if (acum - _ultimaVerificare < IntervalVerificare.TotalMilliseconds) return;
+            _ultimaVerificare = acum;
             bool sec;
             try { sec = _sursa.DesktopSecurizat(); }
             catch (Exception e) { _jurnal.Scrie($"desktop: verificarea a esuat ({e.Message})"); sec = false; }
@@ -166,10 +166,10 @@ public sealed class BirouComutat : IDisposable
     private void IncearcaPornirea(string jurnal)
     {
         long acum = Environment.TickCount64;
-        bool nuJurnaleaza = _ajutor != null
+        bool nuPorni = _ajutor != null
             || (_pornire != null && !_pornire.IsCompleted)
             || acum - _ultimaIncercare < PauzaReincercare.TotalMilliseconds;
-        if (nuJurnaleaza) return;
+        if (nuPorni) return;
         _ultimaIncercare = acum;
         _jurnal.Scrie(jurnal);
         _pornire = Task.Run(PornesteAjutorul);
@@ -228,15 +228,15 @@ public sealed class BirouComutat : IDisposable
     /// dimensiune; dacă nu se găsește, rămâne indicele primit.</summary>
     private int EcranAjutor(ClientBirou a, Ecran monitor)
     {
-        IReadOnlyList<Ecran>? sapte;
+        IReadOnlyList<Ecran>? monitoare;
         long acum = Environment.TickCount64;
-        lock (_lacat) sapte = acum - _monitoareAjutorLa < 5_000 ? _monitoareAjutor : null;
-        if (sapte == null)
+        lock (_lacat) monitoare = acum - _monitoareAjutorLa < 5_000 ? _monitoareAjutor : null;
+        if (monitoare == null)
         {
-            sapte = a.Monitoare();
-            lock (_lacat) { _monitoareAjutor = sapte; _monitoareAjutorLa = acum; }
+            monitoare = a.Monitoare();
+            lock (_lacat) { _monitoareAjutor = monitoare; _monitoareAjutorLa = acum; }
         }
-        foreach (var m in sapte)
+        foreach (var m in monitoare)
             if (m.X == monitor.X && m.Y == monitor.Y && m.W == monitor.W && m.H == monitor.H)
                 return m.Ecran;
         return monitor.Ecran;
@@ -410,10 +410,10 @@ public sealed class BirouComutat : IDisposable
             var a = Ajutor(true, out bool nimic);
             if (nimic) return;
             if (a == null) { _b._inputLocal.Mouse(m, monitor); return; }
-            int e;
-            try { e = _b.EcranAjutor(a, monitor); }
-            catch (IOException x) { _b.Esec(a, x); return; }
-            Trimite(a, Mesaje.CodeazaMouse(m with { Ecran = e }));
+            int ecran;
+            try { ecran = _b.EcranAjutor(a, monitor); }
+            catch (IOException ex) { _b.Esec(a, ex); return; }
+            Trimite(a, Mesaje.CodeazaMouse(m with { Ecran = ecran }));
         }
 
         public void Tasta(Tasta t)

@@ -176,7 +176,7 @@ public sealed class GestiuneParola
         {
             lock (_lacat)
             {
-                foreach (var ach in _sesiuni.Where(x => !x.Value()).Select(x => x.Key).ToList()) _sesiuni.Remove(ach);
+                foreach (var pid in _sesiuni.Where(x => !x.Value()).Select(x => x.Key).ToList()) _sesiuni.Remove(pid);
                 return _sesiuni.Count > 0;
             }
         }
