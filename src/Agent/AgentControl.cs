@@ -43,13 +43,13 @@ public sealed class AgentControl {
     /// <summary>Bucla principala: conectare, control, reconectare exponentiala (1s→60s) la cadere.
     /// La oprire se opreste si sesiunea activa.</summary>
     public async Task RuleazaAsync(CancellationToken ct) {
-        var pauza = TimeSpan.FromSeconds(1);
+        var pauza = ReconectareCu.DurataMinima;
         while (!ct.IsCancellationRequested) {
             try {
                 await using var conexiune = await ConexiuneReleu.DeschideAsync(
                     _cfg, _identitate, ScopConexiuneAgent.Control, null, _versiuneAgent, ct).ConfigureAwait(false);
                 _jurnal.Scrie($"conectat la releu {_cfg.AdresaReleu} ca {_cfg.AgentId}");
-                pauza = TimeSpan.FromSeconds(1);
+                pauza = ReconectareCu.DurataMinima;
                 try { await BuclaControlAsync(conexiune, ct).ConfigureAwait(false); }
                 finally { AnuleazaCererea(null); }   // cade orice cerere ramasa in asteptare
                 _jurnal.Scrie("canalul de control s-a inchis");
@@ -62,7 +62,7 @@ public sealed class AgentControl {
             }
             try { await Task.Delay(pauza, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }
-            pauza = TimeSpan.FromSeconds(Math.Min(60, pauza.TotalSeconds * 2));
+            pauza = ReconectareCu.Urmatoarea(pauza);
         }
         OpresteSesiunea("eroare");   // oprire curata: nu lasam banner/captura pornite
     }

@@ -13,7 +13,7 @@ public sealed record StareAccesParola(bool Activ, DateTimeOffset? BlocatPana, by
     public static readonly StareAccesParola Oprit = new(false, null, null, 0);
 
     /// <summary>Activ, neblocat, cu sare de 16 octeți și număr pozitiv de iterații.</summary>
-    public bool Utilizabil => Activ && !BlocatPana.HasValue && Sare is { Length: 16 } && Iteratii > 0;
+    public bool Utilizabil => Activ && !BlocatPana.HasValue && Sare is { Length: ParolaAcces.LungimeSare } && Iteratii > 0;
 }
 
 /// <summary>Jurnal care scrie în consolă, cu marcaj de timp.</summary>

@@ -38,7 +38,7 @@ public sealed partial class ConexiuneReleu : IAsyncDisposable {
         ConfigAgent cfg, IdentitateAgent identitate, ScopConexiuneAgent scop, string? sid,
         string versiune, CancellationToken ct) {
         var ws = new ClientWebSocket();
-        ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(30);   // ping la 30 s
+        ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(Releu.KeepaliveSec);   // ping la 30 s
         var con = new ConexiuneReleu(ws, scop, sid);
         try {
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -79,7 +79,7 @@ public sealed partial class ConexiuneReleu : IAsyncDisposable {
            ?? throw new WebSocketException("conexiune inchisa de releu");
 
     public static Uri AdresaAgent(ConfigAgent cfg) {
-        var u = new Uri(cfg.AdresaReleu.TrimEnd('/') + "/agent");
+        var u = new Uri(cfg.AdresaReleu.TrimEnd('/') + Releu.CaleAgent);
         if (u.Scheme != "wss" && !(u.Scheme == "ws" && cfg.PermiteFaraTls))
             throw new InvalidOperationException("releul cere wss://");
         return u;
@@ -89,7 +89,7 @@ public sealed partial class ConexiuneReleu : IAsyncDisposable {
         ConfigAgent cfg, IdentitateAgent identitate, ScopConexiuneAgent scop, string? sid,
         string versiuneAgent, CancellationToken ct) {
         var ws = new ClientWebSocket();
-        ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(30);   // ping la 30 s
+        ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(Releu.KeepaliveSec);   // ping la 30 s
         var con = new ConexiuneReleu(ws, scop, sid);
         try {
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -121,7 +121,7 @@ public sealed partial class ConexiuneReleu : IAsyncDisposable {
 
     public async Task TrimiteTextAsync(string text, CancellationToken ct = default) {
         var octeti = Octeti.Utf8(text);
-        if (text.Length > 16384) throw new EroareProtocol("prea-mare");
+        if (text.Length > Releu.MesajMaxim) throw new EroareProtocol("prea-mare");
         await _trimitere.WaitAsync(ct).ConfigureAwait(false);
         try { await _ws.SendAsync(octeti, WebSocketMessageType.Text, true, ct).ConfigureAwait(false); }
         finally { _trimitere.Release(); }
@@ -153,7 +153,7 @@ public sealed partial class ConexiuneReleu : IAsyncDisposable {
             if (rez.MessageType == WebSocketMessageType.Close) return null;
             ms.Write(buf, 0, rez.Count);
             var limita = rez.MessageType == WebSocketMessageType.Text ? 64 * 1024
-                         : 1024 * 1024 + 26;
+                         : Cadre.CadruMaxim;
             if (ms.Length > limita) {
                 await InchideAsync(WebSocketCloseStatus.MessageTooBig, "prea-mare").ConfigureAwait(false);
                 throw new EroareProtocol("prea-mare");
@@ -161,7 +161,7 @@ public sealed partial class ConexiuneReleu : IAsyncDisposable {
         } while (!rez.EndOfMessage);
         if (rez.MessageType == WebSocketMessageType.Text) {
             var text = Octeti.DinUtf8(ms.ToArray());
-            if (text.Length > 16384) throw new EroareProtocol("prea-mare");
+            if (text.Length > Releu.MesajMaxim) throw new EroareProtocol("prea-mare");
             return new MesajPrimit(text, null);
         }
         return new MesajPrimit(null, ms.ToArray());

@@ -78,7 +78,7 @@ public static partial class Bilet
         byte[] octetiCheie;
         try { octetiCheie = Octeti.DinB64u(chei); }
         catch (EroareProtocol) { throw Rau("cheieTehnician"); }
-        if (octetiCheie.Length != 65 || octetiCheie[0] != 4) throw Rau("cheieTehnician");
+        if (octetiCheie.Length != Chei.LungimeCheiePublica || octetiCheie[0] != 4) throw Rau("cheieTehnician");
         if (!JsonJs.Sir(obj, "numeTehnician", 1, 100, out var nume)) throw Rau("numeTehnician");
         var mod = ModDinText(JsonJs.SirSauNull(obj, "mod"));
         if (mod is null) throw Rau("mod");
@@ -163,7 +163,7 @@ public static partial class Bilet
     /// <c>cv1.&lt;payload&gt;.&lt;sig&gt;</c>.</summary>
     public static string SemneazaPayload(byte[] payload, ECDsa cheiePrivataCrm)
     {
-        var semnat = "cv1." + Octeti.B64u(payload);
+        var semnat = PrefixBilet + "." + Octeti.B64u(payload);
         var semn = Chei.Semneaza(cheiePrivataCrm, Octeti.Utf8(semnat));
         return semnat + "." + Octeti.B64u(semn);
     }

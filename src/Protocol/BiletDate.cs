@@ -18,8 +18,8 @@ public sealed record BiletDate(
     string Jti,
     string? Motiv = null)
 {
-    public int V => 1;
-    public string Aud => "clearviewer";
+    public int V => Bilet.VersiuneBilet;
+    public string Aud => Bilet.AudientaBilet;
 
     public byte[] CheieTehnicianRaw() => Octeti.DinB64u(CheieTehnician);
 }
@@ -57,7 +57,7 @@ public sealed class RegistruJti
 
 public sealed class OptiuniVerificareBilet
 {
-    public long Toleranta { get; init; } = 30;
+    public long Toleranta { get; init; } = Bilet.ToleranteCeasSec;
     public required IReadOnlyList<ECDsa> CheiCrm { get; init; }
     public long? Acum { get; init; }
     public string? AgentId { get; init; }

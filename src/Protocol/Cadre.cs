@@ -16,7 +16,7 @@ public static class Cadre
     /// <summary>Dimensiunea maxima a textului unui cadru.</summary>
     public const int TextMaxim = 1_048_576;
     /// <summary>Dimensiunea maxima a unui cadru intreg.</summary>
-    public const int CadruMaxim = 10 + TextMaxim + 16;
+    public const int CadruMaxim = LungimeAntet + TextMaxim + LungimeTag;
     /// <summary>Plafonul contorului (48 de biti).</summary>
     public const ulong ContorMaxim = 1UL << 48;
     /// <summary>Directie fixa: agent → tehnician.</summary>

@@ -15,8 +15,8 @@ public static class Handshake
 
     public static string EtichetaDirectie(int d) => d switch
     {
-        1 => "agent->tehnician",
-        2 => "tehnician->agent",
+        Cadre.DirectieAgentSpreTehnician => "agent->tehnician",
+        Cadre.DirectieTehnicianSpreAgent => "tehnician->agent",
         _ => throw new EroareProtocol("directie-invalida"),
     };
 
@@ -32,7 +32,7 @@ public static class Handshake
 
     private static void VerificaCheie(byte[] c, string nume)
     {
-        if (c is null || c.Length != 65 || c[0] != 0x04)
+        if (c is null || c.Length != Chei.LungimeCheiePublica || c[0] != 0x04)
             throw new EroareProtocol("cheie-invalida", nume);
     }
 
@@ -75,8 +75,8 @@ public static class Handshake
     {
         var salt = SaltHkdf(ctx.Sid);
         return new CheiSesiune(
-            HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt, InfoHkdf(ctx, 1)),
-            HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt, InfoHkdf(ctx, 2)));
+            HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt, InfoHkdf(ctx, Cadre.DirectieAgentSpreTehnician)),
+            HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt, InfoHkdf(ctx, Cadre.DirectieTehnicianSpreAgent)));
     }
 
     /// <summary>Deschide canalele de sesiune pentru rol.</summary>
@@ -98,13 +98,13 @@ public static class Handshake
             return rol == Rol.Agent
                 ? new CanaleSesiune
                 {
-                    Trimitere = new CanalTrimitere(chei.AgentSpreTehnician, 1),
-                    Primire = new CanalPrimire(chei.TehnicianSpreAgent, 2),
+                    Trimitere = new CanalTrimitere(chei.AgentSpreTehnician, Cadre.DirectieAgentSpreTehnician),
+                    Primire = new CanalPrimire(chei.TehnicianSpreAgent, Cadre.DirectieTehnicianSpreAgent),
                 }
                 : new CanaleSesiune
                 {
-                    Trimitere = new CanalTrimitere(chei.TehnicianSpreAgent, 2),
-                    Primire = new CanalPrimire(chei.AgentSpreTehnician, 1),
+                    Trimitere = new CanalTrimitere(chei.TehnicianSpreAgent, Cadre.DirectieTehnicianSpreAgent),
+                    Primire = new CanalPrimire(chei.AgentSpreTehnician, Cadre.DirectieAgentSpreTehnician),
                 };
         }
         finally

@@ -55,7 +55,7 @@ public static partial class IdInstanta
     /// <summary>Verifică dacă id-ul este unul dintre candidații cheii.</summary>
     public static bool VerificaIdCheie(string id, ReadOnlySpan<byte> raw)
     {
-        if (!EId(id) || raw.Length != 65 || raw[0] != 0x04)
+        if (!EId(id) || raw.Length != Chei.LungimeCheiePublica || raw[0] != 0x04)
             return false;
         for (int i = 0; i < IncercariMax; i++)
             if (DerivaIdCandidat(raw, i) == id)

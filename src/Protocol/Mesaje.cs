@@ -195,7 +195,7 @@ public static class Mesaje
                 if (deAgent) throw Rau("directie");
                 if (b.Length != 8) throw Rau("confirmare");
                 return new Confirmare(Octeti.CitesteU32(b, 4), Octeti.CitesteU16(b, 2));
-            case 0x40:
+            case Fisiere.TipFisierDate:
                 return Fisiere.DecodeazaDate(b);
         }
         throw Rau($"tip-necunoscut-{b[0]}");

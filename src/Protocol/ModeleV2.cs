@@ -25,7 +25,7 @@ public static class ProvocareV2
         if (string.IsNullOrEmpty(ctx.Releu) || ctx.Releu.Length > 253)
             throw new EroareProtocol("camp-invalid", "releu");
         var nonce = Octeti.DinB64u(ctx.Nonce);
-        if (nonce.Length != 32)
+        if (nonce.Length != Provocare.LungimeNonce)
             throw new EroareProtocol("camp-invalid", "nonce");
         Chei.VerificaRaw(ctx.Cheie);
         if (ctx.Scop == ScopConexiuneAgent.Date) Octeti.VerificaId(ctx.Sid, "sid");
@@ -67,14 +67,14 @@ public static class HandshakeV2
 
     public static string EtichetaDirectie(int d) => d switch
     {
-        1 => "tinta->solicitant",
-        2 => "solicitant->tinta",
+        Cadre.DirectieAgentSpreTehnician => "tinta->solicitant",
+        Cadre.DirectieTehnicianSpreAgent => "solicitant->tinta",
         _ => throw new EroareProtocol("directie-invalida"),
     };
 
     private static void Cheie(byte[] c, string nume)
     {
-        if (c is null || c.Length != 65 || c[0] != 0x04)
+        if (c is null || c.Length != Chei.LungimeCheiePublica || c[0] != 0x04)
             throw new EroareProtocol("cheie-invalida", nume);
     }
 
@@ -195,8 +195,8 @@ public static class HandshakeV2
     {
         var salt = Protocol.Handshake.SaltHkdf(ctx.Sid);
         return new CheiSesiune(
-            HKDF.DeriveKey(HashAlgorithmName.SHA256, z, 32, salt, InfoHkdf(ctx, 1)),
-            HKDF.DeriveKey(HashAlgorithmName.SHA256, z, 32, salt, InfoHkdf(ctx, 2)));
+            HKDF.DeriveKey(HashAlgorithmName.SHA256, z, 32, salt, InfoHkdf(ctx, Cadre.DirectieAgentSpreTehnician)),
+            HKDF.DeriveKey(HashAlgorithmName.SHA256, z, 32, salt, InfoHkdf(ctx, Cadre.DirectieTehnicianSpreAgent)));
     }
 
     public static byte[] OkmCod(byte[] z, ContextCheiV2 ctx) =>
@@ -236,13 +236,13 @@ public static class HandshakeV2
             return rol == Rol.Agent
                 ? new CanaleSesiune
                 {
-                    Trimitere = new CanalTrimitere(chei.AgentSpreTehnician, 1),
-                    Primire = new CanalPrimire(chei.TehnicianSpreAgent, 2),
+                    Trimitere = new CanalTrimitere(chei.AgentSpreTehnician, Cadre.DirectieAgentSpreTehnician),
+                    Primire = new CanalPrimire(chei.TehnicianSpreAgent, Cadre.DirectieTehnicianSpreAgent),
                 }
                 : new CanaleSesiune
                 {
-                    Trimitere = new CanalTrimitere(chei.TehnicianSpreAgent, 2),
-                    Primire = new CanalPrimire(chei.AgentSpreTehnician, 1),
+                    Trimitere = new CanalTrimitere(chei.TehnicianSpreAgent, Cadre.DirectieTehnicianSpreAgent),
+                    Primire = new CanalPrimire(chei.AgentSpreTehnician, Cadre.DirectieAgentSpreTehnician),
                 };
         }
         finally

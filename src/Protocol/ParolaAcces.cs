@@ -47,7 +47,7 @@ public static class ParolaAcces
         if (!IdInstanta.EId(idA)) throw new EroareProtocol("id-invalid", "idA");
         if (!IdInstanta.EId(idB)) throw new EroareProtocol("id-invalid", "idB");
         foreach ((byte[] c, string etic) in new[] { (ia, "IA"), (ib, "IB"), (tPub, "T_pub"), (aPub, "A_pub") })
-            if (c is null || c.Length != 65 || c[0] != 0x04) throw new EroareProtocol("cheie-invalida", etic);
+            if (c is null || c.Length != Chei.LungimeCheiePublica || c[0] != 0x04) throw new EroareProtocol("cheie-invalida", etic);
         return Octeti.CampuriLp(Eticheta, sid, idA, idB, ia, ib, tPub, aPub);
     }
 

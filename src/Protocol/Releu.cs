@@ -136,7 +136,7 @@ public static partial class Releu
         MesajReleu HandshakeR()
         {
             Doar(o, "t", "sid", "cheieAgent", "semnatura", "utilizatorWindows");
-            Id(o, "sid"); OctetiB64u(o, "cheieAgent", 65); OctetiB64u(o, "semnatura", 64); Sir(o, "utilizatorWindows", 0, 256);
+            Id(o, "sid"); OctetiB64u(o, "cheieAgent", Chei.LungimeCheiePublica); OctetiB64u(o, "semnatura", Chei.LungimeSemnatura); Sir(o, "utilizatorWindows", 0, 256);
             return Ok();
         }
 
@@ -156,12 +156,12 @@ public static partial class Releu
                     case "provocare":
                         V1();
                         Doar(o, "t", "v", "releu", "nonce");
-                        Sir(o, "releu", 1, 253); OctetiB64u(o, "nonce", 32);
+                        Sir(o, "releu", 1, 253); OctetiB64u(o, "nonce", Provocare.LungimeNonce);
                         return Ok();
                     case "autentificat": Doar(o, "t"); return Ok();
                     case "bilet":
                         Doar(o, "t", "sid", "bilet");
-                        Id(o, "sid"); Sir(o, "bilet", 1, 4096);
+                        Id(o, "sid"); Sir(o, "bilet", 1, Bilet.LungimeMaximaBilet);
                         return Ok();
                     case "inchide": return Inchide();
                     case "eroare": return Eroare();
@@ -179,7 +179,7 @@ public static partial class Releu
                             Doar(o, "t", "v", "scop", "agentId", "sid", "versiuneAgent", "semnatura");
                         else throw Rau("scop");
                         if (scop == "date") Id(o, "sid");
-                        Id(o, "agentId"); Sir(o, "versiuneAgent", 1, 32); OctetiB64u(o, "semnatura", 64);
+                        Id(o, "agentId"); Sir(o, "versiuneAgent", 1, 32); OctetiB64u(o, "semnatura", Chei.LungimeSemnatura);
                         return Ok();
                     case "refuz": return Refuz();
                     case "handshake": return HandshakeR();
@@ -192,7 +192,7 @@ public static partial class Releu
                     case "bilet":
                         V1();
                         Doar(o, "t", "v", "bilet");
-                        Sir(o, "bilet", 1, 4096);
+                        Sir(o, "bilet", 1, Bilet.LungimeMaximaBilet);
                         return Ok();
                     case "inchide": return Inchide();
                 }

@@ -76,7 +76,7 @@ public static class ReleuV2
                 Releu.Doar(o, "t", "sid", "motiv"); Sid(); Releu.Motiv(o, Releu.MotiveRefuz); return Ok();
             case "handshake":
                 Doar(o, ["t", "sid", "identitate", "cheie", "semnatura"], "sare", "iteratii");
-                Sid(); Releu.OctetiB64u(o, "identitate", 65); Releu.OctetiB64u(o, "cheie", 65); Releu.OctetiB64u(o, "semnatura", 64);
+                Sid(); Releu.OctetiB64u(o, "identitate", Chei.LungimeCheiePublica); Releu.OctetiB64u(o, "cheie", Chei.LungimeCheiePublica); Releu.OctetiB64u(o, "semnatura", Chei.LungimeSemnatura);
                 if (o.ContainsKey("sare") != o.ContainsKey("iteratii")) throw Releu.Rau("sare");
                 if (o.ContainsKey("sare"))
                 {
@@ -86,7 +86,7 @@ public static class ReleuV2
                 return Ok();
             case "handshake-solicitant":
                 Releu.Doar(o, "t", "sid", "cheie", "semnatura");
-                Sid(); Releu.OctetiB64u(o, "cheie", 65); Releu.OctetiB64u(o, "semnatura", 64);
+                Sid(); Releu.OctetiB64u(o, "cheie", Chei.LungimeCheiePublica); Releu.OctetiB64u(o, "semnatura", Chei.LungimeSemnatura);
                 return Ok();
         }
 
@@ -100,11 +100,11 @@ public static class ReleuV2
                     if (scop == "control") Releu.Doar(o, "t", "v", "scop", "cheie", "versiune", "semnatura");
                     else if (scop == "date") { Releu.Doar(o, "t", "v", "scop", "sid", "cheie", "versiune", "semnatura"); Sid(); }
                     else throw Releu.Rau("scop");
-                    Releu.OctetiB64u(o, "cheie", 65); Releu.Sir(o, "versiune", 1, 32); Releu.OctetiB64u(o, "semnatura", 64);
+                    Releu.OctetiB64u(o, "cheie", Chei.LungimeCheiePublica); Releu.Sir(o, "versiune", 1, 32); Releu.OctetiB64u(o, "semnatura", Chei.LungimeSemnatura);
                     return Ok();
                 case "inregistrare":
                     Doar(o, ["t", "id", "cheie", "amprenta", "versiune", "numeCalculator", "pid"], "numeAfisat");
-                    IdV2(o, "id"); Releu.OctetiB64u(o, "cheie", 65); Releu.Sir(o, "amprenta", 64, 64);
+                    IdV2(o, "id"); Releu.OctetiB64u(o, "cheie", Chei.LungimeCheiePublica); Releu.Sir(o, "amprenta", 64, 64);
                     Releu.Sir(o, "versiune", 1, 32); Releu.Sir(o, "numeCalculator", 0, 100);
                     if (o.ContainsKey("numeAfisat")) Releu.Sir(o, "numeAfisat", 0, 100);
                     if (!JsonJs.Intreg(o, "pid", 0, int.MaxValue, out _)) throw Releu.Rau("pid");
@@ -124,13 +124,13 @@ public static class ReleuV2
                 case "provocare":
                     V2();
                     Releu.Doar(o, "t", "v", "releu", "nonce");
-                    Releu.Sir(o, "releu", 1, 253); Releu.OctetiB64u(o, "nonce", 32);
+                    Releu.Sir(o, "releu", 1, 253); Releu.OctetiB64u(o, "nonce", Provocare.LungimeNonce);
                     return Ok();
                 case "autentificat":
                     Releu.Doar(o, "t", "id"); IdV2(o, "id"); return Ok();
                 case "cerere-primita":
                     Cerere(["t", "sid", "de", "cheie", "nume", "drepturi", "angajament"]);
-                    Sid(); IdV2(o, "de"); Releu.OctetiB64u(o, "cheie", 65);
+                    Sid(); IdV2(o, "de"); Releu.OctetiB64u(o, "cheie", Chei.LungimeCheiePublica);
                     return Ok();
                 case "bilet":
                     Releu.Doar(o, "t", "sid", "bilet"); Sid(); Releu.Sir(o, "bilet", 1, Bilet.LungimeMaximaBilet); return Ok();

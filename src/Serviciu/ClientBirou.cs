@@ -38,7 +38,7 @@ public sealed class ClientBirou : IDisposable
                         ?? throw new IOException("ajutorul a inchis legatura");
                 if (r.Date.Length < 1) throw new IOException("raspuns gol");
                 OprireCeruta |= (r.Date[0] & 0x01) is not 0;
-                if (r.Tip == 255)
+                if (r.Tip == CanalLocal.Eroare)
                     throw new IOException("ajutorul: " + Encoding.UTF8.GetString(r.Date, 1, r.Date.Length - 1));
                 return r.Date[1..];
             }
@@ -51,11 +51,11 @@ public sealed class ClientBirou : IDisposable
     }
 
     /// <summary>Întreabă ajutorul dacă desktopul de intrare e cel securizat.</summary>
-    public bool DesktopSecurizat() => Cere(16, []) is { Length: 1 } r && r[0] == 1;
+    public bool DesktopSecurizat() => Cere(CanalLocal.Desktop, []) is { Length: 1 } r && r[0] == 1;
 
     public IReadOnlyList<InfoMonitor> Monitoare()
     {
-        var r = Cere(17, []);
+        var r = Cere(CanalLocal.Monitoare, []);
         if (r.Length == 0) return [];
         var m = (MesajControl)Mesaje.Decodeaza(r, Expeditor.Agent);
         var lista = new List<InfoMonitor>();
@@ -77,7 +77,7 @@ public sealed class ClientBirou : IDisposable
 
     public IReadOnlyList<PlacaCapturata> Captureaza(int ecran, bool cheie, int jpeg)
     {
-        var r = Cere(18, [(byte)ecran, cheie ? (byte)1 : (byte)0, (byte)Math.Clamp(jpeg, 10, 95)]);
+        var r = Cere(CanalLocal.Captura, [(byte)ecran, cheie ? (byte)1 : (byte)0, (byte)Math.Clamp(jpeg, 10, 95)]);
         if (r.Length < 2) throw new IOException("captura: raspuns scurt");
         var n = BinaryPrimitives.ReadUInt16BigEndian(r);
         var placi = new List<PlacaCapturata>(n);
@@ -100,16 +100,16 @@ public sealed class ClientBirou : IDisposable
 
     public bool PozitieCursor(int ecran, out int x, out int y)
     {
-        var r = Cere(19, [(byte)ecran]);
+        var r = Cere(CanalLocal.Cursor, [(byte)ecran]);
         if (r.Length != 9) throw new IOException("cursor: raspuns invalid");
         x = BinaryPrimitives.ReadInt32BigEndian(r.AsSpan(1));
         y = BinaryPrimitives.ReadInt32BigEndian(r.AsSpan(5));
         return r[0] == 1;
     }
 
-    public void Input(byte[] mesajInterior) => Cere(20, mesajInterior);
+    public void Input(byte[] mesajInterior) => Cere(CanalLocal.Input, mesajInterior);
 
-    public void ElibereazaTot() => Cere(21, []);
+    public void ElibereazaTot() => Cere(CanalLocal.Elibereaza, []);
 
     /// <summary>Cere afișarea bannerului cu numele dat; <c>control</c> e trimis ca primul octet.
     /// Numele e tăiat la 120 de caractere și curățat înainte de trimitere.</summary>
@@ -119,7 +119,7 @@ public sealed class ClientBirou : IDisposable
         var m = new byte[b.Length + 1];
         m[0] = control ? (byte)1 : (byte)0;
         b.CopyTo(m, 1);
-        var r = Cere(22, m);
+        var r = Cere(CanalLocal.Banner, m);
         return r is { Length: 1 } && r[0] == 1;
     }
 

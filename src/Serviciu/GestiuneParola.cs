@@ -46,7 +46,7 @@ public sealed class GestiuneParola
     private readonly Dictionary<uint, Func<bool>> _sesiuni = [];
     private DateParola _date;
 
-    public GestiuneParola(IStocareParola stocare, Func<DateTimeOffset>? acum = null, int iteratii = 600_000)
+    public GestiuneParola(IStocareParola stocare, Func<DateTimeOffset>? acum = null, int iteratii = ParolaAcces.IteratiiImplicite)
     {
         _stocare = stocare;
         _acum = acum ?? (() => DateTimeOffset.UtcNow);
@@ -62,7 +62,7 @@ public sealed class GestiuneParola
         if (d is null) return false;
         if (!d.Activ) return true;
         return d.Iteratii is >= 100_000 and <= 2_000_000
-            && LungimeB64u(d.Sare) == 16 && LungimeB64u(d.Cheie) == 32;
+            && LungimeB64u(d.Sare) == ParolaAcces.LungimeSare && LungimeB64u(d.Cheie) == ParolaAcces.LungimeCheie;
     }
 
     private static int LungimeB64u(string? s)
@@ -196,7 +196,7 @@ public sealed class GestiuneParola
             if (ExistaSesiuneActiva) return RezultatSetareParola.SesiuneActiva;
             if (activ)
             {
-                var sare = Octeti.Aleator(16);
+                var sare = Octeti.Aleator(ParolaAcces.LungimeSare);
                 var cheie = ParolaAcces.Cheie(parola!, sare, _iteratii);
                 _date = new DateParola
                 {
