@@ -177,7 +177,7 @@ public static class Mesaje
                     b[AntetCursorForma..].ToArray());
             case TipMouse:
                 if (deAgent) throw Rau("directie");
-                if (b.Length != AntetCursorForma || b[2] > 4 || b[3] > 4)
+                if (b.Length != 10 || b[2] > 4 || b[3] > 4)
                     throw Rau("mouse");
                 return new Mouse(b[1], (ActiuneMouse)b[2], (ButonMouse)b[3],
                     Octeti.CitesteU16(b, 4), Octeti.CitesteU16(b, 6), Octeti.CitesteI16(b, 8));
@@ -291,7 +291,7 @@ public static class Mesaje
                 DoarCampuri(o, "t", "lista", "activ");
                 if (o.TryGetValue("lista", out JsonElement lista) is false
                     || lista.ValueKind != JsonValueKind.Array
-                    || lista.GetArrayLength() is < 1 or > AntetPlaca
+                    || lista.GetArrayLength() is < 1 or > 16
                     || !JsonJs.Intreg(o, "activ", 0, 255, out _)) throw Rau("monitoare");
                 foreach (JsonElement m in lista.EnumerateArray())
                 {
