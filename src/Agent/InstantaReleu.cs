@@ -187,9 +187,8 @@ public sealed class InstantaReleu
             switch (m.T)
             {
                 case "cerere-primita":
-                    var de = m.Sir("de");
                     _ = TrateazaCerereAsync(con,
-                        new CererePrimita(m.Sir("sid"), de,
+                        new CererePrimita(m.Sir("sid"), m.Sir("de"),
                             Octeti.DinB64u(m.Sir("cheie")), m.Sir("nume"),
                             Bilet.DrepturiDinText(m.Sir("drepturi")) ?? DrepturiSesiune.Vizualizare,
                             Octeti.DinB64u(m.Sir("angajament")),
@@ -444,7 +443,7 @@ public sealed class InstantaReleu
         DrepturiSesiune drepturi, CancellationTokenSource anulare, CancellationToken ct)
     {
         var sesiune = new SesiuneAgent(_cfg, _identitate, ctx, drepturi,
-            _platforma, (IUiSesiune)_ui, _jurnal, _versiune) { NumeCalculator = NumeCalculator };
+            _platforma, _ui, _jurnal, _versiune) { NumeCalculator = NumeCalculator };
         lock (_lacat)
         {
             // ÎNCHIS venit în fereastra de dinaintea pornirii: n-are față, n-are ce închide

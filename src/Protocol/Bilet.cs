@@ -65,7 +65,7 @@ public static partial class Bilet
     {
         EroareProtocol Rau(string camp) => new("bilet-continut", camp);
         var obj = JsonJs.Obiect(p) ?? throw Rau("payload");
-        if (!obj.TryGetValue("v", out var v) || !JsonJs.Numar(v, out var vn) || vn != Convert.ToDouble(VersiuneBilet))
+        if (!obj.TryGetValue("v", out var v) || !JsonJs.Numar(v, out var vn) || vn != VersiuneBilet)
             throw new EroareProtocol("bilet-versiune", obj.TryGetValue("v", out var vraw) ? vraw.GetRawText() : "undefined");
         if (!JsonJs.EgalCuSir(obj, "aud", AudientaBilet)) throw Rau("aud");
         var sid = JsonJs.SirSauNull(obj, "sid");

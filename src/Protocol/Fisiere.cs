@@ -50,7 +50,7 @@ public static class Fisiere
         var b = new byte[AntetFisierDate + f.Date.Length];
         b[0] = TipFisierDate;
         Octeti.ScrieU16(b, 2, f.Index);
-        Octeti.ScrieU32(b, 4, (uint)f.Tid);
+        Octeti.ScrieU32(b, 4, f.Tid);
         BinaryPrimitives.WriteUInt64BigEndian(b.AsSpan(8), (ulong)f.Offset);
         Buffer.BlockCopy(f.Date, 0, b, AntetFisierDate, f.Date.Length);
         return b;

@@ -30,7 +30,7 @@ public static class ProvocareV2
         Chei.VerificaRaw(ctx.Cheie);
         if (ctx.Scop == ScopConexiuneAgent.Date) Octeti.VerificaId(ctx.Sid, "sid");
         else if (ctx.Sid is not null) throw new EroareProtocol("camp-invalid", "sid");
-        return Octeti.CampuriLp(Eticheta, ctx.Releu, nonce, ctx.Cheie, Protocol.Provocare.TextScop(ctx.Scop), ctx.Sid ?? "");
+        return Octeti.CampuriLp(Eticheta, ctx.Releu, nonce, ctx.Cheie, Provocare.TextScop(ctx.Scop), ctx.Sid ?? "");
     }
 
     public static byte[] Semneaza(ContextProvocareV2 ctx, ECDsa identitate) =>
@@ -193,14 +193,14 @@ public static class HandshakeV2
     /// <summary>Derivă cheile de sesiune pentru ambele direcții dintr-un secret ECDH brut (salt = sid).</summary>
     public static CheiSesiune DerivaCheiBrute(byte[] z, ContextCheiV2 ctx)
     {
-        var salt = Protocol.Handshake.SaltHkdf(ctx.Sid);
+        var salt = Handshake.SaltHkdf(ctx.Sid);
         return new CheiSesiune(
             HKDF.DeriveKey(HashAlgorithmName.SHA256, z, 32, salt, InfoHkdf(ctx, Cadre.DirectieAgentSpreTehnician)),
             HKDF.DeriveKey(HashAlgorithmName.SHA256, z, 32, salt, InfoHkdf(ctx, Cadre.DirectieTehnicianSpreAgent)));
     }
 
     public static byte[] OkmCod(byte[] z, ContextCheiV2 ctx) =>
-        HKDF.DeriveKey(HashAlgorithmName.SHA256, z, 4, Protocol.Handshake.SaltHkdf(ctx.Sid), InfoCod(ctx));
+        HKDF.DeriveKey(HashAlgorithmName.SHA256, z, 4, Handshake.SaltHkdf(ctx.Sid), InfoCod(ctx));
 
     /// <summary>okm → cod: uint32 big-endian mod 10^6, zero-pad la 6 (§6.2).</summary>
     public static string CodVerificare(byte[] z, ContextCheiV2 ctx)
@@ -228,7 +228,7 @@ public static class HandshakeV2
         VerificaContext(ctx);
         var cealalta = rol == Rol.Agent ? ctx.TPub : ctx.APub;
         var secret = Chei.SecretEcdh(cheiePrivataEcdh, cealalta);
-        Protocol.CheiSesiune chei;
+        CheiSesiune chei;
         try { chei = DerivaCheiBrute(secret, ctx); cod = CodVerificare(secret, ctx); }
         finally { CryptographicOperations.ZeroMemory(secret); }
         try

@@ -176,9 +176,9 @@ public static class ServerBirou
                 var m = Mesaje.Decodeaza(d, Expeditor.Tehnician);
                 switch (m)
                 {
-                    case ClearViewer.Core.Protocol.Mouse mouse: ex.Mouse(mouse); break;
-                    case Protocol.Tasta tasta: ex.Tasta(tasta); break;
-                    case Protocol.TextUnicode txt: ex.Text(txt.Text); break;
+                    case Mouse mouse: ex.Mouse(mouse); break;
+                    case Tasta tasta: ex.Tasta(tasta); break;
+                    case TextUnicode txt: ex.Text(txt.Text); break;
                     default: throw new EroareProtocol("mesaj-invalid", "input");
                 }
                 return Array.Empty<byte>();

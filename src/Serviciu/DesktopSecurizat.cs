@@ -249,14 +249,13 @@ public sealed class BirouComutat : IDisposable
         lock (_lacat) { nume = _nume; control = _control; }
         try
         {
-            var f = _sursa.PornesteAjutor(out string motiv);
-            if (f == null)
+            ajutor = _sursa.PornesteAjutor(out string motiv);
+            if (ajutor == null)
             {
                 _jurnal.Scrie($"desktop securizat fara ajutor: {motiv}");
                 lock (_lacat) _motivIndisponibil = motiv;
                 return;
             }
-            ajutor = f;
             if (!ajutor.Banner(nume, control))
             {
                 _jurnal.Scrie("desktop securizat: bannerul ajutorului nu poate fi afisat");
@@ -405,7 +404,7 @@ public sealed class BirouComutat : IDisposable
             catch (IOException e) { _b.Esec(a, e); }
         }
 
-        public void Mouse(ClearViewer.Core.Protocol.Mouse m, InfoMonitor monitor)
+        public void Mouse(Mouse m, InfoMonitor monitor)
         {
             var a = Ajutor(true, out bool nimic);
             if (nimic) return;
